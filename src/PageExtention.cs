@@ -1,5 +1,5 @@
 using System;
-using ObvoZa;
+using static FTPRush.WingHelper;
 using Xamarin.Forms;
 
 namespace FTPRush

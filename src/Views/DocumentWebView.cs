@@ -2,7 +2,7 @@ using System;
 using Xamarin.Forms;
 
 
-namespace FTPRush.Views
+namespace FTPRush
 {
     public class DocumentWebView : View
     {

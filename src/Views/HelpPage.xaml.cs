@@ -1,6 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ObvoZa;
+using static FTPRush.WingHelper;
 
 namespace FTPRush.Views
 {

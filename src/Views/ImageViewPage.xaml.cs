@@ -1,9 +1,7 @@
 using System;
 using System.ComponentModel;
-using FTPRush.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using FormsWrapContentPage;
 
 namespace FTPRush.Views
 {

@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 namespace FTPRush.Views
 {
 	[XamlCompilation(XamlCompilationOptions.Compile)]
-	[global::Xamarin.Forms.Xaml.XamlFilePathAttribute("Views\\LoadingPage.xaml")]
 	public partial class LoadingPage : Rg.Plugins.Popup.Pages.PopupPage
 	{
 		public LoadingPage (TransferItem transferItem)

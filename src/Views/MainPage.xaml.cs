@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using WingHelper;
+using static FTPRush.WingHelper;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

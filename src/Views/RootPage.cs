@@ -1,11 +1,11 @@
 using System.Threading.Tasks;
-using FTPRush.Models;
+using Xamarin.Forms.PlatformConfiguration;
 using Plugin.Badge.Abstractions;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 namespace FTPRush.Views
 {
-    public class RootPage : TabbedPage
+    public class RootPage : Xamarin.Forms.TabbedPage
     {
         public RootPage()
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using FTPRush.ViewModels;
-using FTPRush.Views.Connect;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,4 +1,3 @@
-using FTPRush.FTP;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
