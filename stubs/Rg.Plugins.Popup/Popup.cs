@@ -56,7 +56,7 @@ namespace Rg.Plugins.Popup.Services
 
         // Appearing and Disappearing are raised by Xamarin.Forms' internal senders, as a platform does.
         static void Send(Page page, string method) =>
-            typeof(Page).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(page, null);
+            typeof(Page).GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(page, null);
     }
 }
 
