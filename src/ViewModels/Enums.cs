@@ -54,7 +54,13 @@ namespace FTPRush.ViewModels
             };
             int sign = sortOder == SortOrder.Ascending ? 1 : -1;
             var list = items.ToList();
-            list.Sort((a, b) => a.Dir != b.Dir ? (a.Dir ? -1 : 1) : sign * compare(a, b));
+            list.Sort((a, b) =>
+            {
+                if (a.Dir != b.Dir)
+                    return a.Dir ? -1 : 1;
+                int c = compare(a, b);
+                return sign * (c != 0 ? c : string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
+            });
             return list;
         }
 
