@@ -1195,7 +1195,8 @@ class TransferManager
 
                 // Sets a 10 s limit on the shared client for the SFTP operations that follow.
                 transferItem.SftpClient.OperationTimeout = new TimeSpan(0,0,10);
-                stream = transferItem.SftpClient.OpenWrite(transferItem.RemoteName);
+                // OpenWrite keeps the bytes past what is written, so a fresh upload truncates.
+                stream = nLength > 0 ? transferItem.SftpClient.OpenWrite(transferItem.RemoteName) : transferItem.SftpClient.Open(transferItem.RemoteName, FileMode.Create, FileAccess.Write);
 
                 // If the remote stream cannot seek, the upload starts from offset 0 with
                 // Transfered at 0.
@@ -1905,7 +1906,31 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
     /// <param name="transferItem">Transfer item.</param>
     public async Task<bool> RetryTransfer(TransferItem transferItem)
     {
-        return true;
+        transferItem.RemoteName = transferItem.TaskRemoteName;
+        transferItem.LocalName = transferItem.TaskLocalName;
+        transferItem.Restart();
+        TaskState result;
+        if (transferItem.TaskType == TaskType.DownloadDir)
+            result = await DownloadDir(transferItem);
+        else if (transferItem.TaskType == TaskType.UploadDir)
+            result = await UploadDir(transferItem);
+        else
+        {
+            bool upload = transferItem.TaskType == TaskType.UploadFile;
+            // The same loop as MainPage: every further attempt resumes.
+            while ((result = upload ? await UploadFile(transferItem) : await DownloadFile(transferItem)) == TaskState.TryAgain)
+            {
+                await transferItem.Delay();
+                transferItem.TaskExist = TaskExist.Resume;
+            }
+        }
+        transferItem.SetTransferResult(result);
+        // As after the first run, the page that shows the written folder reloads.
+        if (result == TaskState.Succeed && (transferItem.TaskType == TaskType.UploadFile || transferItem.TaskType == TaskType.UploadDir))
+            ((Views.MainPage)App.GetPage(MenuType.Main)).Refresh(transferItem.TaskRemoteName.Substring(0, transferItem.TaskRemoteName.LastIndexOf('/') + 1));
+        else if (result == TaskState.Succeed)
+            ((Views.LocalFilePage)App.GetPage(MenuType.Local)).Refresh(WingHelper.WithSeparator(Path.GetDirectoryName(transferItem.TaskLocalName)));
+        return result == TaskState.Succeed;
     }
 
     /// <summary>
@@ -1936,6 +1961,7 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
             try
             {
                 transferItem.SftpClient.CreateDirectory(transferItem.RemoteName);
+                result = true;
             }
             catch (SshException)
             {
@@ -1952,7 +1978,6 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
                 transferItem.Log(e.Message);
             }
 
-            result = true;
             return;
         }
         );

@@ -73,6 +73,9 @@ namespace FTPRush.ViewModels
         /// </summary>
         public async Task Reset()
         {
+            // A cancelled task makes no further attempt, so its next step ends as Cancel.
+            if (CancelTokenSource.IsCancellationRequested)
+                return;
             if (FileStream != null && !FileStream.CanRead)
                 FileStream = null;
             FtpClient?.Dispose();
@@ -100,7 +103,7 @@ namespace FTPRush.ViewModels
                     ConnectTimeout = (int)timeout.TotalMilliseconds,
                 };
                 FtpClient.ValidateCertificate += (control, e) => e.Accept = e.PolicyErrors == System.Net.Security.SslPolicyErrors.None;
-                await FtpClient.ConnectAsync(CancelTokenSource.Token);
+                await FtpClient.ConnectAsync();
             }
         }
 

@@ -10,33 +10,56 @@ using Xunit;
 namespace FTPRush.Tests
 {
     /// <summary>
-    /// The Remote tab's jobs against a real server; Work is the folder each test starts in.
+    /// The app against a real FTP or SFTP server; Work is the remote folder each test starts in.
     /// </summary>
-    public abstract class RemoteJobs : AppHarness
+    public abstract class RemoteHarness : AppHarness
     {
-        protected abstract ServerItem Server { get; }
-        protected abstract string Work { get; }
+        protected readonly ServerItem Server;
+        protected readonly string Work;
+        readonly FtpServer ftp;
 
-        protected MainViewModel Remote => Ui(() => MainPage.viewModel);
-        protected string[] Names => Ui(() => Remote.Items.Select(i => i.Name).ToArray());
-
-        protected virtual void MakeRemoteFiles()
+        protected RemoteHarness(Protocol protocol)
         {
+            if (protocol == Protocol.SFTP)
+            {
+                Work = SftpServer.NewFolder();
+                Server = new ServerItem { Address = "127.0.0.1", Port = SftpServer.Port.ToString(), Protocol = protocol, UserName = SftpServer.User, Password = SftpServer.Password };
+            }
+            else
+            {
+                ftp = new FtpServer(FtpMode.Plain, NewFolder());
+                Work = Path.Combine(ftp.Root, "work");
+                Server = new ServerItem { Address = "127.0.0.1", Port = ftp.Port.ToString(), Protocol = protocol, UserName = FtpServer.User, Password = FtpServer.Password };
+            }
             Directory.CreateDirectory(Path.Combine(Work, "sub"));
             File.WriteAllText(Path.Combine(Work, "sub", "inner.txt"), "inner");
             File.WriteAllText(Path.Combine(Work, "a.txt"), "hello");
             File.WriteAllText(Path.Combine(Work, "big.bin"), new string('x', 100000));
+            SftpServer.Share(Work);
         }
 
-        /// <summary>Logs in as the app does and opens Work.</summary>
-        protected void LoginToWork(ServerItem server = null)
+        public override void Dispose()
         {
-            MakeRemoteFiles();
-            Ui(() => MainPage.Login(server ?? Server));
+            base.Dispose();
+            ftp?.Dispose();
+        }
+
+        protected MainViewModel Remote => Ui(() => MainPage.viewModel);
+        protected string[] Names => Ui(() => Remote.Items.Select(i => i.Name).ToArray());
+
+        /// <summary>Logs in as the app does and opens Work.</summary>
+        protected void LoginToWork()
+        {
+            Ui(() => MainPage.Login(Server));
             WaitFor(() => Remote.IsLoggedIn && Popup<MessagePage>() == null);
             Select(MainPage, "ItemsListView", i => i.Name == Path.GetFileName(Work));
             WaitFor(() => Names.Contains("big.bin"));
         }
+    }
+
+    public abstract class RemoteJobs : RemoteHarness
+    {
+        protected RemoteJobs(Protocol protocol) : base(protocol) { }
 
         [Fact]
         public void LoginListsTheServer_AndBrowsesIntoFoldersUpAndHome()
@@ -109,36 +132,19 @@ namespace FTPRush.Tests
             var server = Server;
             server.Password = "wrong";
             Ui(() => MainPage.Login(server));
-            WaitFor(() => Host.Log.Any(l => l.StartsWith("toast:")));
+            WaitFor(() => Popup<MessagePage>() == null && Host.Log.Any(l => l.StartsWith("toast:")));
             Assert.False(Ui(() => Remote.IsLoggedIn));
-            Assert.Null(Popup<MessagePage>());
         }
     }
 
     public class FtpRemoteTests : RemoteJobs
     {
-        protected readonly FtpServer Ftp = new FtpServer(FtpMode.Plain, NewFolder());
-        protected override ServerItem Server => new ServerItem { Address = "127.0.0.1", Port = Ftp.Port.ToString(), Protocol = Protocol.FTP, UserName = FtpServer.User, Password = FtpServer.Password };
-        protected override string Work => Path.Combine(Ftp.Root, "work");
-
-        public override void Dispose()
-        {
-            base.Dispose();
-            Ftp.Dispose();
-        }
+        public FtpRemoteTests() : base(Protocol.FTP) { }
     }
 
     public class SftpRemoteTests : RemoteJobs
     {
-        readonly string work = SftpServer.NewFolder();
-        protected override ServerItem Server => new ServerItem { Address = "127.0.0.1", Port = SftpServer.Port.ToString(), Protocol = Protocol.SFTP, UserName = SftpServer.User, Password = SftpServer.Password };
-        protected override string Work => work;
-
-        protected override void MakeRemoteFiles()
-        {
-            base.MakeRemoteFiles();
-            SftpServer.Share(work);
-        }
+        public SftpRemoteTests() : base(Protocol.SFTP) { }
     }
 
     public class FtpsLoginTests : AppHarness

@@ -29,6 +29,8 @@ namespace FTPRush.Tests
     public sealed class FtpServer : IDisposable
     {
         public const string User = "tester", Password = "secret123";
+        /// <summary>The password the server takes; a test may change it to have logins refused.</summary>
+        public static volatile string Accepted = Password;
         public readonly string Root;
         public readonly int Port;
         readonly ServiceProvider services;
@@ -80,7 +82,7 @@ namespace FTPRush.Tests
         {
             public Task<MemberValidationResult> ValidateUserAsync(string username, string password)
             {
-                if (username != User || password != Password)
+                if (username != User || password != Accepted)
                     return Task.FromResult(new MemberValidationResult(MemberValidationStatus.InvalidLogin));
                 var principal = new ClaimsPrincipal(new ClaimsIdentity(
                     new[] { new Claim(ClaimsIdentity.DefaultNameClaimType, username), new Claim(ClaimsIdentity.DefaultRoleClaimType, "user") }, "custom"));
