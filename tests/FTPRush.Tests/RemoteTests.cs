@@ -16,11 +16,21 @@ namespace FTPRush.Tests
     {
         protected readonly ServerItem Server;
         protected readonly string Work;
-        readonly FtpServer ftp;
+        protected readonly FtpServer ftp;
+        protected readonly WebServer.WebFileServer web;
 
         protected RemoteHarness(Protocol protocol)
         {
-            if (protocol == Protocol.SFTP)
+            if (protocol == Protocol.HTTP || protocol == Protocol.HTTPS)
+            {
+                string root = NewFolder();
+                Work = Path.Combine(root, "work");
+                web = new WebServer.WebFileServer(root, FtpServer.User, FtpServer.Password);
+                int port = FreePort();
+                web.StartAsync(port, protocol == Protocol.HTTPS ? TestCertificate.Server : null).Wait();
+                Server = new ServerItem { Address = "127.0.0.1", Port = port.ToString(), Protocol = protocol, UserName = FtpServer.User, Password = FtpServer.Password };
+            }
+            else if (protocol == Protocol.SFTP)
             {
                 Work = SftpServer.NewFolder();
                 Server = new ServerItem { Address = "127.0.0.1", Port = SftpServer.Port.ToString(), Protocol = protocol, UserName = SftpServer.User, Password = SftpServer.Password };
@@ -42,6 +52,33 @@ namespace FTPRush.Tests
         {
             base.Dispose();
             ftp?.Dispose();
+            web?.StopAsync().Wait();
+        }
+
+        static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Has the server refuse logins, or take them again.</summary>
+        protected void Refuse(bool refuse)
+        {
+            string password = refuse ? "refused-now" : Server.Password;
+            if (web != null)
+                web.Password = password;
+            else if (ftp != null)
+                FtpServer.Accepted = password;
+            else
+            {
+                var chpasswd = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("chpasswd") { RedirectStandardInput = true });
+                chpasswd.StandardInput.WriteLine(SftpServer.User + ":" + password);
+                chpasswd.StandardInput.Close();
+                chpasswd.WaitForExit();
+            }
         }
 
         protected MainViewModel Remote => Ui(() => MainPage.viewModel);
@@ -145,6 +182,11 @@ namespace FTPRush.Tests
     public class SftpRemoteTests : RemoteJobs
     {
         public SftpRemoteTests() : base(Protocol.SFTP) { }
+    }
+
+    public class WebRemoteTests : RemoteJobs
+    {
+        public WebRemoteTests() : base(Protocol.HTTP) { }
     }
 
     public class FtpsLoginTests : AppHarness

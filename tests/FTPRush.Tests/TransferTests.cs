@@ -15,11 +15,8 @@ namespace FTPRush.Tests
 {
     public abstract class TransferJobs : RemoteHarness
     {
-        readonly Protocol protocol;
-
         protected TransferJobs(Protocol protocol) : base(protocol)
         {
-            this.protocol = protocol;
             LoginToWork();
         }
 
@@ -198,20 +195,6 @@ namespace FTPRush.Tests
             var task = TransferPage.ViewModel.Items.Single(t => t.Name == name);
             list.NotifyRowTapped(TransferPage.ViewModel.Items.IndexOf(task), null);
         });
-
-        /// <summary>Has the server refuse logins, or take them again.</summary>
-        void Refuse(bool refuse)
-        {
-            if (protocol == Protocol.SFTP)
-            {
-                var chpasswd = Process.Start(new ProcessStartInfo("chpasswd") { RedirectStandardInput = true });
-                chpasswd.StandardInput.WriteLine(SftpServer.User + ":" + (refuse ? "refused-now" : SftpServer.Password));
-                chpasswd.StandardInput.Close();
-                chpasswd.WaitForExit();
-            }
-            else
-                FtpServer.Accepted = refuse ? "refused-now" : FtpServer.Password;
-        }
     }
 
     public class FtpTransferTests : TransferJobs
@@ -222,5 +205,10 @@ namespace FTPRush.Tests
     public class SftpTransferTests : TransferJobs
     {
         public SftpTransferTests() : base(Protocol.SFTP) { }
+    }
+
+    public class WebTransferTests : TransferJobs
+    {
+        public WebTransferTests() : base(Protocol.HTTP) { }
     }
 }
