@@ -195,7 +195,7 @@ namespace WebServer
 
         string Listing(string dir)
         {
-            var rows = new DirectoryInfo(dir).EnumerateFileSystemInfos().Select(entry =>
+            var rows = new DirectoryInfo(dir).EnumerateFileSystemInfos().OrderBy(entry => entry.Name, StringComparer.Ordinal).Select(entry =>
             {
                 bool isDir = entry is DirectoryInfo;
                 bool isImage = !isDir && ImageTypes.Contains(entry.Extension.ToLowerInvariant());
