@@ -111,8 +111,11 @@ namespace FTPRush.Tests
             Tap(MainPage, "up");
             WaitFor(() => Names.Contains("big.bin"));
             File.WriteAllText(Path.Combine(Work, "new.txt"), "n");
+            var loading = new System.Collections.Generic.List<bool>();
+            Remote.PropertyChanged += (sender, e) => { if (e.PropertyName == nameof(MainViewModel.IsLoadingDir)) loading.Add(Remote.IsLoadingDir); };
             Tap(MainPage, "refresh");
             WaitFor(() => Names.Contains("new.txt"));
+            Assert.Equal(new[] { true, false }, loading);
             Tap(MainPage, "home");
             WaitFor(() => Remote.Client.CurrentDir == "/");
         }

@@ -55,6 +55,33 @@ namespace FTPRush.Tests
             WaitForTask("sub", TaskState.Succeed);
             Assert.Equal("inner", File.ReadAllText(Local("sub/inner.txt")));
             Assert.Equal("", Ui(() => TransferPage.ViewModel.ActiveCount));
+
+            Ui(() => SettingViewModel.Instance().ClickAction = ClickAction.Download);
+            Select(MainPage, "ItemsListView", i => i.Name == "a.txt");
+            PickDownloadFolder();
+            WaitForTask("a.txt", TaskState.Succeed);
+            Assert.Equal("hello", File.ReadAllText(Local("a.txt")));
+        }
+
+        [Fact]
+        public void UploadFromTheLocalTab_OneRowOrTheSelectedRows()
+        {
+            File.WriteAllText(Local("one.txt"), "1");
+            File.WriteAllText(Local("two.txt"), "2");
+            Directory.CreateDirectory(Local("three"));
+            Ui(() => LocalPage.Refresh());
+            Answer("Upload", true);
+            TapRowAction(LocalPage, "ItemsListView", "one.txt");
+            WaitForTask("one.txt", TaskState.Succeed);
+
+            Tap(LocalPage, "select");
+            Select(LocalPage, "ItemsListView", i => i.Name == "two.txt");
+            Select(LocalPage, "ItemsListView", i => i.Name == "three");
+            Answer(true);
+            Tap(LocalPage, "upload");
+            WaitForTask("two.txt", TaskState.Succeed);
+            WaitForTask("three", TaskState.Succeed);
+            Assert.Equal(("1", "2", true), (File.ReadAllText(RemoteFile("one.txt")), File.ReadAllText(RemoteFile("two.txt")), Directory.Exists(RemoteFile("three"))));
         }
 
         [Fact]
@@ -100,6 +127,14 @@ namespace FTPRush.Tests
             Tap(MainPage, "upload");
             WaitForTask("photo.jpg", TaskState.Succeed);
             Assert.Equal(new byte[] { 7, 8, 9 }, File.ReadAllBytes(RemoteFile("photo.jpg")));
+
+            Host.RuntimePlatform = Device.iOS;
+            File.WriteAllText(Path.Combine(Storage, "picked.pdf"), "pdf");
+            Host.FilePick = Path.Combine(Storage, "picked.pdf");
+            Answer("Others");
+            Tap(MainPage, "upload");
+            WaitForTask("picked.pdf", TaskState.Succeed);
+            Assert.Equal("pdf", File.ReadAllText(RemoteFile("picked.pdf")));
         }
 
         [Fact]
