@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using FTPRush.ViewModels;
 using FTPRush.Views;
 using PlatformStandIn;
-using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xunit;
 
