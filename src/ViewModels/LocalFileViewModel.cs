@@ -28,7 +28,10 @@ namespace FTPRush.ViewModels
 
         public ObservableCollection<WingFileInfo> Items { get => items; set => SetProperty(ref items, value); }
 
-        public bool Select { get => select; set => SetProperty(ref select, value); }
+        /// <summary>
+        /// Leaving select mode clears the ticks, so the next selection starts empty.
+        /// </summary>
+        public bool Select { get => select; set { SetProperty(ref select, value); if (!value) foreach (var item in Items) item.IsSelected = false; } }
 
         public void ListDir()
         {

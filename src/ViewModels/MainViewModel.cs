@@ -27,7 +27,10 @@ namespace FTPRush.ViewModels
         public ObservableCollection<WingFileInfo> Items { get => items; set => SetProperty(ref items, value); }
         public bool IsLoggedIn { get => isLoggedIn; set => SetProperty(ref isLoggedIn, value); }
         public bool IsEnabled { get => isEnabled; set => SetProperty(ref isEnabled, value); }
-        public bool Select { get => select; set => SetProperty(ref select, value); }
+        /// <summary>
+        /// Leaving select mode clears the ticks, so the next selection starts empty.
+        /// </summary>
+        public bool Select { get => select; set { SetProperty(ref select, value); if (!value) foreach (var item in Items) item.IsSelected = false; } }
         public bool IsLoadingDir { get => isLoadingDir; set => SetProperty(ref isLoadingDir, value); }
 
         /// <summary>

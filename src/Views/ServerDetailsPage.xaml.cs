@@ -56,9 +56,7 @@ namespace FTPRush.Views
         {
             if (sender == ButtonConnect)
             {
-                // Only empty strings block the connect; a field that was never set can leave Text
-                // null and still pass.
-                if (Url.Text == "" || Port.Text == "" || UserName.Text == "" || Password.Text == "")
+                if (string.IsNullOrEmpty(Url.Text) || string.IsNullOrEmpty(Port.Text) || string.IsNullOrEmpty(UserName.Text) || string.IsNullOrEmpty(Password.Text))
                     return;
                 Save();
                 await Navigation.PopToRootAsync();

@@ -85,6 +85,16 @@ namespace FTPRush.Tests
             Assert.True(Ui(() => Local.Select));
             Assert.True(File.Exists(Download + "a.txt"));
 
+            // Cancel clears the tick, so only the row chosen afterwards is deleted.
+            Tap(LocalPage, "cancel");
+            Tap(LocalPage, "select");
+            Select(LocalPage, "ItemsListView", i => i.Name == "b.mp4");
+            Answer(true);
+            Tap(LocalPage, "delete");
+            WaitFor(() => !Names.Contains("b.mp4"));
+            Assert.True(File.Exists(Download + "a.txt"));
+
+            Tap(LocalPage, "select");
             Tap(LocalPage, "select_all");
             Answer(true);
             Tap(LocalPage, "delete");

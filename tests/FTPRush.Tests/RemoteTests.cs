@@ -141,6 +141,17 @@ namespace FTPRush.Tests
             WaitFor(() => !Names.Contains("sub"));
             Assert.False(Directory.Exists(Path.Combine(Work, "sub")));
 
+            // Cancel clears the tick, so only the row chosen afterwards is deleted.
+            Tap(MainPage, "select");
+            Select(MainPage, "ItemsListView", i => i.Name == "b.txt");
+            Tap(MainPage, "cancel");
+            Tap(MainPage, "select");
+            Select(MainPage, "ItemsListView", i => i.Name == "made");
+            Answer(true);
+            Tap(MainPage, "delete");
+            WaitFor(() => !Names.Contains("made"));
+            Assert.True(File.Exists(Path.Combine(Work, "b.txt")));
+
             Tap(MainPage, "select");
             Tap(MainPage, "select_all");
             Answer(true);

@@ -81,6 +81,18 @@ namespace FTPRush.Tests
             Restart();
             var edited = Ui(() => ServersPage.ViewModel.Items.Single());
             Assert.Equal(("127.0.0.1", "1", Protocol.HTTP), (edited.Address, edited.Port, edited.Protocol));
+
+            // A new server whose port was never typed into is not saved or tried either.
+            details = OpenDetails(null);
+            Ui(() =>
+            {
+                ((Entry)details.FindByName("Url")).Text = "127.0.0.1";
+                ((Entry)details.FindByName("UserName")).Text = "me";
+                ((Entry)details.FindByName("Password")).Text = "pw";
+            });
+            Click(Ui(() => details.FindByName("ButtonConnect")));
+            Assert.IsType<ServerDetailsPage>(Ui(() => Navigation.CurrentPage));
+            Assert.Single(Ui(() => ServersPage.ViewModel.Items));
         }
 
         [Fact]
