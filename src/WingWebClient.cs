@@ -261,7 +261,7 @@ namespace FTPRush
 
         async public Task<string> GetThumbUrl(string filename)
         {
-            string buf = await GetWebResponseText(Host + "/makethumb.html?filename=" + filename + "&nowpath=" + Uri.EscapeDataString(CurrentDir));
+            string buf = await GetWebResponseText(Host + "/makethumb.html?filename=" + Uri.EscapeDataString(filename) + "&nowpath=" + Uri.EscapeDataString(CurrentDir));
             if (buf == null)
             {
                 return string.Empty;
@@ -286,7 +286,7 @@ namespace FTPRush
             {
                 return "";
             }
-            return Host + "/main.html?download&filename=" + url + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
+            return Host + "/main.html?download&filename=" + Uri.EscapeDataString(url) + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
         }
 
         public string GetNextImageName(string filename)
@@ -310,7 +310,7 @@ namespace FTPRush
             {
                 return "";
             }
-            return Host + "/main.html?download&filename=" + url + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
+            return Host + "/main.html?download&filename=" + Uri.EscapeDataString(url) + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
         }
 
         public string GetNextVideoName(string filename)
@@ -351,7 +351,7 @@ namespace FTPRush
             {
                 return "";
             }
-            return Host + "/main.html?download&filename=" + url + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
+            return Host + "/main.html?download&filename=" + Uri.EscapeDataString(url) + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
         }
 
         public string GetPreviousImageUrlWithUID(string filename)
@@ -361,7 +361,7 @@ namespace FTPRush
             {
                 return "";
             }
-            return Host + "/main.html?download&filename=" + url + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
+            return Host + "/main.html?download&filename=" + Uri.EscapeDataString(url) + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
         }
 
         public string GetPreviousImageName(string filename)
@@ -387,7 +387,7 @@ namespace FTPRush
             {
                 return "";
             }
-            return Host + "/main.html?download&filename=" + url + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
+            return Host + "/main.html?download&filename=" + Uri.EscapeDataString(url) + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
         }
 
         public string GetPreviousVideoName(string filename)
@@ -413,7 +413,7 @@ namespace FTPRush
             {
                 return "";
             }
-            return Host + "/main.html?download&filename=" + url + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
+            return Host + "/main.html?download&filename=" + Uri.EscapeDataString(url) + "&nowpath=" + Uri.EscapeDataString(CurrentDir) + "&UID=" + GetUID();
         }
 
         public string GetPreviousAudioName(string filename)

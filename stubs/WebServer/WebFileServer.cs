@@ -170,7 +170,8 @@ namespace WebServer
             }
             catch (Exception ex)
             {
-                answer = ex.Message.StartsWith("Error") ? ex.Message : "Error: " + ex.Message;
+                // A thumbnail that cannot be made is answered as GetThumbUrl expects.
+                answer = page == "makethumb.html" ? "error\n" : ex.Message.StartsWith("Error") ? ex.Message : "Error: " + ex.Message;
             }
             await context.Response.WriteAsync(answer);
         }

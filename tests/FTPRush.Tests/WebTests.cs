@@ -17,10 +17,13 @@ namespace FTPRush.Tests
 
         public WebTests() : base(Protocol.HTTP)
         {
-            foreach (var name in new[] { "p1.jpg", "p2.png", "p3.gif", "v.mp4", "s.mp3", "doc.pdf" })
+            foreach (var name in new[] { "p1.jpg", Amp, "p3.gif", "v.mp4", "s.mp3", "doc.pdf" })
                 File.WriteAllText(Path.Combine(Work, name), "content of " + name);
             LoginToWork();
         }
+
+        // A name that is only found when it is escaped in the query.
+        const string Amp = "p2 tom & jerry.png";
 
         Page Shown => Ui(() => MainPage.Navigation.NavigationStack.Last());
 
@@ -30,11 +33,11 @@ namespace FTPRush.Tests
         public void ImagesGetThumbnails_AndTheImageViewStepsThroughTheFolder()
         {
             WaitFor(() => Remote.Items.Where(i => i.Name.StartsWith("p")).All(i => i.Image is UriImageSource));
-            var thumb = Ui(() => ((UriImageSource)Remote.Items.Single(i => i.Name == "p2.png").Image).Uri);
+            var thumb = Ui(() => ((UriImageSource)Remote.Items.Single(i => i.Name == Amp).Image).Uri);
             Assert.Contains("/thumbimg/", thumb.AbsolutePath);
-            Assert.Equal("content of p2.png", http.GetStringAsync(thumb).Result);
+            Assert.Equal("content of " + Amp, http.GetStringAsync(thumb).Result);
 
-            Select(MainPage, "ItemsListView", i => i.Name == "p2.png");
+            Select(MainPage, "ItemsListView", i => i.Name == Amp);
             WaitFor(() => Shown is ImageViewPage);
             var view = Shown;
             string Name() => Ui(() => ((Label)view.FindByName("FileNameLabel")).Text);
@@ -44,13 +47,16 @@ namespace FTPRush.Tests
             Click(Ui(() => view.FindByName("Next")));
             Assert.Equal("p3.gif", Name());
             Assert.False(Enabled("Next"));
-            var source = Ui(() => ((UriImageSource)((Image)view.FindByName("image")).Source).Uri);
-            Assert.Equal("content of p3.gif", http.GetStringAsync(source).Result);
+            string Shows() => http.GetStringAsync(Ui(() => ((UriImageSource)((Image)view.FindByName("image")).Source).Uri)).Result;
+            Assert.Equal("content of p3.gif", Shows());
 
             Click(Ui(() => view.FindByName("Previous")));
+            Assert.Equal("content of " + Amp, Shows());
             Click(Ui(() => view.FindByName("Previous")));
             Assert.Equal("p1.jpg", Name());
             Assert.False(Enabled("Previous"));
+            Click(Ui(() => view.FindByName("Next")));
+            Assert.Equal((Amp, "content of " + Amp), (Name(), Shows()));
         }
 
         [Fact]
