@@ -1168,8 +1168,8 @@ class TransferManager
         SftpFileStream stream = null;
         OnUploadStart(transferItem);
         
-        // An item that already holds a FileStream reuses it. The finally block closes whichever
-        // stream the item holds.
+        // An item that already holds a FileStream reuses it. The finally block closes and drops
+        // whichever stream the item holds, so the next file or attempt opens its own.
         if (transferItem.FileStream == null)
         {
             transferItem.FileStream = new FileStream(transferItem.LocalName, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -1287,6 +1287,7 @@ class TransferManager
             {
                 transferItem.FileStream.Close();
                 transferItem.FileStream.Dispose();
+                transferItem.FileStream = null;
             }
             if (stream != null)
             {
@@ -1419,6 +1420,7 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
             {
                 transferItem.FileStream.Close();
                 transferItem.FileStream.Dispose();
+                transferItem.FileStream = null;
             }
 
             if (stream != null)
@@ -1629,6 +1631,7 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
                 {
                     transferItem.FileStream.Close();
                     transferItem.FileStream.Dispose();
+                    transferItem.FileStream = null;
                 }
                 if (stream != null)
                 {

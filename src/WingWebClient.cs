@@ -136,6 +136,7 @@ namespace FTPRush
 				SFTPCon = new SftpClient(Host, Port, UserName, Password);
 				SFTPCon.KeepAliveInterval = new TimeSpan(0, 0, 30);
 				SFTPCon.OperationTimeout = new TimeSpan(0, 0, 30);
+				SFTPCon.ConnectionInfo.Timeout = TimeSpan.FromSeconds(SettingViewModel.Instance().TimeOut);
 				await LoginSFTP();
 			}
 			else
@@ -178,7 +179,7 @@ namespace FTPRush
 
 		async public Task LoginFTP()
 		{
-			var cts = new CancellationTokenSource(15000);
+			var cts = new CancellationTokenSource(SettingViewModel.Instance().TimeOut * 1000);
 			await FTPCon.ConnectAsync(cts.Token);
 			string currentDir = await FTPCon.GetWorkingDirectoryAsync();
 			CurrentDir = currentDir;
@@ -193,7 +194,7 @@ namespace FTPRush
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(Host + "/loginok.html?username=" + Uri.EscapeDataString(UserName ?? "") + "&password=" + Uri.EscapeDataString(Password ?? "")));
             request.CookieContainer = new CookieContainer();
             var t = Task.Factory.FromAsync(request.BeginGetResponse, request.EndGetResponse, request);
-            ThreadPool.RegisterWaitForSingleObject(((IAsyncResult)t).AsyncWaitHandle, TimeoutCallback, request, 15000, true);
+            ThreadPool.RegisterWaitForSingleObject(((IAsyncResult)t).AsyncWaitHandle, TimeoutCallback, request, SettingViewModel.Instance().TimeOut * 1000, true);
             var response = (HttpWebResponse)(await t);
             Stream myResponseStream = response.GetResponseStream();
             StreamReader myStreamReader = new StreamReader(myResponseStream);

@@ -34,7 +34,7 @@ namespace FTPRush.ViewModels
         public string Version => typeof(SettingViewModel).Assembly.GetName().Version.ToString(3);
 
         /// <summary>
-        /// Seconds; the connection timeout of the transfers' own connections.
+        /// Seconds; how long a connect waits: the Remote tab's login and the transfers' own connections.
         /// </summary>
         public int TimeOut { get => timeOut; set => SetProperty(ref timeOut, value); }
 

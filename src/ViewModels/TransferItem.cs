@@ -68,16 +68,13 @@ namespace FTPRush.ViewModels
         }
 
         /// <summary>
-        /// Opens a new connection before an attempt, with the connection timeout setting. An upload
-        /// stream that an earlier attempt closed is dropped, so the file is opened again.
+        /// Opens a new connection before an attempt, with the connection timeout setting.
         /// </summary>
         public async Task Reset()
         {
             // A cancelled task makes no further attempt, so its next step ends as Cancel.
             if (CancelTokenSource.IsCancellationRequested)
                 return;
-            if (FileStream != null && !FileStream.CanRead)
-                FileStream = null;
             FtpClient?.Dispose();
             SftpClient?.Dispose();
             var timeout = TimeSpan.FromSeconds(SettingViewModel.Instance().TimeOut);
@@ -103,7 +100,8 @@ namespace FTPRush.ViewModels
                     ConnectTimeout = (int)timeout.TotalMilliseconds,
                 };
                 FtpClient.ValidateCertificate += (control, e) => e.Accept = e.PolicyErrors == System.Net.Security.SslPolicyErrors.None;
-                await FtpClient.ConnectAsync();
+                // ConnectAsync does not apply ConnectTimeout, so the token bounds the connect.
+                await FtpClient.ConnectAsync(new CancellationTokenSource(timeout).Token);
             }
         }
 
@@ -130,9 +128,13 @@ namespace FTPRush.ViewModels
             TaskState = state == TaskState.Succeed || state == TaskState.Cancel ? state : TaskState.Failed;
 
         /// <summary>
-        /// Marks a task as running again before a retry.
+        /// Marks a task as running again before a retry; the failed attempt's error goes.
         /// </summary>
-        public void Restart() => TaskState = TaskState.Running;
+        public void Restart()
+        {
+            TaskState = TaskState.Running;
+            Error = null;
+        }
 
         /// <summary>
         /// Stops the task and takes it off the Transfer tab.

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using FTPRush.ViewModels;
 using FTPRush.Views;
 using PlatformStandIn;
@@ -131,6 +133,29 @@ namespace FTPRush.Tests
 
             Restart();
             Assert.Equal((45, ClickAction.Download), Ui(() => (SettingViewModel.Instance().TimeOut, SettingViewModel.Instance().ClickAction)));
+        }
+
+        [Theory]
+        [InlineData(Protocol.FTP)]
+        [InlineData(Protocol.SFTP)]
+        [InlineData(Protocol.HTTP)]
+        public void TheTimeOutBoundsTheLoginAndATransfersConnect_ToAServerThatNeverAnswers(Protocol protocol)
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                int port = ((IPEndPoint)silent.LocalEndpoint).Port;
+                Ui(() => SettingViewModel.Instance().TimeOut = 1);
+                Ui(() => MainPage.Login(new ServerItem { Address = "127.0.0.1", Port = port.ToString(), Protocol = protocol, UserName = "me", Password = "pw" }));
+                WaitFor(() => Host.Log.Any(l => l.StartsWith("toast:")), 10);
+                var task = new TransferItem { Host = protocol == Protocol.HTTP ? "http://127.0.0.1:" + port : "127.0.0.1", Port = port, Protocol = protocol, UserName = "me", Password = "pw" };
+                Assert.Throws<AggregateException>(() => task.Reset().Wait(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                silent.Stop();
+            }
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System.IO;
 using FTPRush.ViewModels;
 using Xunit;
 
@@ -32,20 +31,6 @@ namespace FTPRush.Tests
             Assert.Equal("", tasks.ActiveCount);
             second.Restart();
             Assert.Equal("1", tasks.ActiveCount);
-        }
-
-        [Fact]
-        public void ResetDropsAClosedUploadStream_ButKeepsACallersOpenOne()
-        {
-            using var server = new FtpServer(FtpMode.Plain, NewFolder());
-            var open = new MemoryStream(new byte[] { 1 });
-            var item = new TransferItem { Host = "127.0.0.1", Port = server.Port, Protocol = Protocol.FTP, UserName = FtpServer.User, Password = FtpServer.Password, FileStream = open };
-            item.Reset().Wait();
-            Assert.Same(open, item.FileStream);
-            Assert.True(item.FtpClient.IsConnected);
-            open.Dispose();
-            item.Reset().Wait();
-            Assert.Null(item.FileStream);
         }
     }
 }

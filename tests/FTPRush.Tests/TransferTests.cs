@@ -155,6 +155,17 @@ namespace FTPRush.Tests
             EnterName("a-copy.txt");
             WaitForTask("a.txt", TaskState.Succeed);
             WaitFor(() => File.Exists(RemoteFile("a-copy.txt")));
+
+            // A folder over shorter files: every file of it ends with exactly its new bytes.
+            File.WriteAllText(RemoteFile("sub/two.txt"), "2");
+            SftpServer.Share(Work);
+            Directory.CreateDirectory(Local("sub"));
+            File.WriteAllText(Local("sub/inner.txt"), "new inner");
+            File.WriteAllText(Local("sub/two.txt"), "new two");
+            Answer("Overwrite");
+            Ui(() => MainPage.UploadDir(Local("sub")));
+            WaitForTask("sub", TaskState.Succeed);
+            Assert.Equal(("new inner", "new two"), (File.ReadAllText(RemoteFile("sub/inner.txt")), File.ReadAllText(RemoteFile("sub/two.txt"))));
         }
 
         [Fact]
@@ -208,6 +219,7 @@ namespace FTPRush.Tests
             TapTask("sub");
             WaitForTask("sub", TaskState.Succeed);
             Assert.Equal("inner", File.ReadAllText(Local("sub/inner.txt")));
+            Assert.Null(Tasks.Single().Error);
 
             Answer("Task Details");
             TapTask("sub");
