@@ -14,6 +14,7 @@ namespace FTPRush.Views
 		{
 			InitializeComponent();
 			BindingContext = SettingViewModel.Instance();
+			this.CloseWhenBackgroundIsClicked = false;
 		}
 
 		public async void OnDoneClicked( object sender, EventArgs args )

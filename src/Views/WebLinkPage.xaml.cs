@@ -73,8 +73,7 @@ namespace FTPRush.Views {
 					if (WebStatus == null) {
 						return;
 					}
-					// The file name is appended exactly as given, with no URL encoding.
-					var link = webclient.Host + "/?download&weblink=" + WebStatus.Link + "&realfilename=" + FileName;
+					var link = webclient.Host + "/?download&weblink=" + WebStatus.Link + "&realfilename=" + Uri.EscapeDataString (FileName);
 					await Navigation.PushAsync (new SharePage (link));
 				} else {
 					// When the link is disabled there is nothing to share, so the page returns to

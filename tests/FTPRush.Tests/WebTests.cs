@@ -94,7 +94,7 @@ namespace FTPRush.Tests
         WebLinkPage OpenShare()
         {
             Answer("Share");
-            TapRowAction(MainPage, "ItemsListView", "doc.pdf");
+            TapRowAction(MainPage, "ItemsListView", Amp);
             WaitFor(() => Shown is WebLinkPage);
             var page = (WebLinkPage)Shown;
             WaitFor(() => Field<WebLinkStatus>(page, "WebStatus") != null);
@@ -122,7 +122,8 @@ namespace FTPRush.Tests
             WaitFor(() => Shown is SharePage);
             Click(Ui(() => Tree(Shown).OfType<Button>().Single(b => b.Text == "Share")));
             string link = LastLogged("share text");
-            Assert.Equal("content of doc.pdf", http.GetStringAsync(link + "&downloadpass=pw").Result);
+            Assert.Equal("content of " + Amp, http.GetStringAsync(link + "&downloadpass=pw").Result);
+            Assert.Equal(Amp, System.Web.HttpUtility.ParseQueryString(new Uri(link).Query)["realfilename"]);
 
             Click(Ui(() => Tree(Shown).OfType<Button>().Single(b => b.Text == "OK")));
             var status = Field<WebLinkStatus>(OpenShare(), "WebStatus");
