@@ -137,6 +137,7 @@ class TransferManager
             var stream = response.GetResponseStream();
             StreamReader reader = new StreamReader(stream);
             string content = await reader.ReadToEndAsync();
+            response.Close();
 
             return content;
         }
@@ -214,6 +215,7 @@ class TransferManager
             var stream = response.GetResponseStream();
             StreamReader reader = new StreamReader(stream);
             string content = await reader.ReadToEndAsync();
+            response.Close();
 
             return content;
         }
@@ -1594,7 +1596,7 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
                 // The server's answer decides. Its text must report "Upload successful!" and the
                 // byte count must equal Size.
                 response = await GetRequestRespondText(request);
-                if (response.IndexOf("Upload successful!") > 0)
+                if (response.IndexOf("Upload successful!") >= 0)
                 {
                     if (transferItem.Transfered == transferItem.Size)
                     {
@@ -2004,12 +2006,14 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
 
             TaskFactory taskFactory = new TaskFactory();
             var task = taskFactory.FromAsync<WebResponse>(request.BeginGetResponse, request.EndGetResponse, request);
+            ThreadPool.RegisterWaitForSingleObject(((IAsyncResult)task).AsyncWaitHandle, TimeoutCallback, request, 5000, true);
 
             var response = (HttpWebResponse)(await task);
 
             var stream = response.GetResponseStream();
             StreamReader reader = new StreamReader(stream);
             string content = await reader.ReadToEndAsync();
+            response.Close();
 
             // An existing folder counts as success, so uploading over a tree that is already there
             // carries on.

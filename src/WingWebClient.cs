@@ -54,7 +54,8 @@ namespace FTPRush
 			webRequest.Method = "HEAD";
 			try
 			{
-				if (((await Task.Factory.FromAsync(webRequest.BeginGetResponse, webRequest.EndGetResponse, null)) as HttpWebResponse).StatusCode == HttpStatusCode.OK)
+				using (var response = (HttpWebResponse)await Task.Factory.FromAsync(webRequest.BeginGetResponse, webRequest.EndGetResponse, null))
+				if (response.StatusCode == HttpStatusCode.OK)
 				{
 					isExist = true;
 				}
@@ -68,6 +69,7 @@ namespace FTPRush
 				{
 					isExist = (wex.Status == WebExceptionStatus.Success);
 				}
+				wex.Response?.Close();
 			}
             return isExist;
         }
@@ -83,10 +85,11 @@ namespace FTPRush
                 TaskFactory tf = new TaskFactory();
                 var t = tf.FromAsync(request.BeginGetResponse, request.EndGetResponse, request);
                 ThreadPool.RegisterWaitForSingleObject(((IAsyncResult)t).AsyncWaitHandle, TimeoutCallback, request, 15000, true);
-                var response = (HttpWebResponse)(await t);
-                Stream myResponseStream = response.GetResponseStream();
-                StreamReader myStreamReader = new StreamReader(myResponseStream);
-                return await myStreamReader.ReadToEndAsync();
+                using (var response = (HttpWebResponse)(await t))
+                using (StreamReader myStreamReader = new StreamReader(response.GetResponseStream()))
+                {
+                    return await myStreamReader.ReadToEndAsync();
+                }
             }
             catch(Exception ex)
             {
@@ -199,15 +202,16 @@ namespace FTPRush
             Stream myResponseStream = response.GetResponseStream();
             StreamReader myStreamReader = new StreamReader(myResponseStream);
             string strBuf = await myStreamReader.ReadToEndAsync();
+            myStreamReader.Close();
             if(strBuf ==null)
             {
                 throw new Exception("Login failed. Check network connection.");
             }
-            if (strBuf.IndexOf("<script>location='main.html';</script>") > 0)
+            if (strBuf.IndexOf("<script>location='main.html';</script>") >= 0)
             {
                 cookies = response.Cookies;
             }
-            else if(strBuf.IndexOf("username and password do not match") > 0)
+            else if(strBuf.IndexOf("username and password do not match") >= 0)
             {
                 throw new Exception("Invalid username or password.");
             }
@@ -794,7 +798,7 @@ namespace FTPRush
 			status.Enable = true;
 			if (buf.IndexOf("\r\n") != -1)
 			{
-				string[] datas = buf.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+				string[] datas = buf.Split(new[] { "\r\n" }, StringSplitOptions.None);
 				status.Link = datas[0];
 				if(datas[1] == "-1")
 				{
@@ -803,7 +807,7 @@ namespace FTPRush
 				{
 					status.Limit = datas[1];
 				}
-				if (datas[2] == "" || datas[2]=="-1")
+				if (datas.Length < 3 || datas[2] == "" || datas[2]=="-1")
 				{
 					status.EnableExpire = false;
 				}else

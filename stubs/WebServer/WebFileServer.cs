@@ -71,13 +71,13 @@ namespace WebServer
             {
                 if (Query("username") != user || Query("password") != Password)
                 {
-                    await context.Response.WriteAsync("<html>username and password do not match</html>");
+                    await context.Response.WriteAsync("username and password do not match");
                     return;
                 }
                 string id = Guid.NewGuid().ToString("N");
                 sessions[id] = "/";
                 context.Response.Cookies.Append("UID", id);
-                await context.Response.WriteAsync("<html><script>location='main.html';</script></html>");
+                await context.Response.WriteAsync("<script>location='main.html';</script>");
                 return;
             }
             if (page.StartsWith("thumbimg/"))
@@ -149,7 +149,7 @@ namespace WebServer
                         break;
                     case "uploadok.html":
                         await Upload(request, current);
-                        answer = "<html>Upload successful!</html>";
+                        answer = "Upload successful!";
                         break;
                     case "makethumb.html":
                         string image = Local(Query("filename"), Query("nowpath"));
@@ -251,7 +251,7 @@ namespace WebServer
             var link = links.Values.FirstOrDefault(l => l.Path == file);
             if (link == null)
                 return "";
-            string text = link.Token + "\r\n" + link.Limit + "\r\n" + link.Expire;
+            string text = link.Token + "\r\n" + link.Limit + "\r\n" + (link.Expire < 0 ? "" : link.Expire.ToString());
             return string.IsNullOrEmpty(link.Pass) ? text : text + "\r\n" + link.Pass;
         }
 

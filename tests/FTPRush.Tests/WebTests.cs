@@ -129,6 +129,15 @@ namespace FTPRush.Tests
             var status = Field<WebLinkStatus>(OpenShare(), "WebStatus");
             Assert.Equal((true, "2", "pw", true, expiry), (status.Enable, status.Limit, status.Pass, status.EnableExpire, status.DateTime));
 
+            // With no expiry the server leaves that field empty, and the password is still read back.
+            page = (WebLinkPage)Shown;
+            Ui(() => ((Switch)page.FindByName("ExpireSwitch")).IsToggled = false);
+            Click(Ui(() => page.FindByName("OKButton")));
+            WaitFor(() => Shown is SharePage);
+            Click(Ui(() => Tree(Shown).OfType<Button>().Single(b => b.Text == "OK")));
+            status = Field<WebLinkStatus>(OpenShare(), "WebStatus");
+            Assert.Equal(("pw", false), (status.Pass, status.EnableExpire));
+
             page = (WebLinkPage)Shown;
             Ui(() => ((Switch)page.FindByName("WebLinkSwitch")).IsToggled = false);
             Click(Ui(() => page.FindByName("OKButton")));
