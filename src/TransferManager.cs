@@ -1947,8 +1947,8 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
     {
         try
         {
-            await transferItem.FtpClient.CreateDirectoryAsync(transferItem.RemoteName);
-            return true;
+            // The client skips a name that is already taken, so only an existing folder counts.
+            return await transferItem.FtpClient.CreateDirectoryAsync(transferItem.RemoteName) || await transferItem.FtpClient.DirectoryExistsAsync(transferItem.RemoteName);
         }
         catch (Exception e)
         {

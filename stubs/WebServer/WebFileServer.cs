@@ -123,7 +123,7 @@ namespace WebServer
                         break;
                     case "mkdir.html":
                         string made = Local(Query("dir"));
-                        if (Directory.Exists(made) || File.Exists(made))
+                        if (Directory.Exists(made))
                             throw new IOException("Error: file already exists");
                         Directory.CreateDirectory(made);
                         answer = Ok;

@@ -132,6 +132,16 @@ namespace FTPRush.Tests
             Tap(MainPage, "upload");
             WaitForTask("picked.pdf", TaskState.Succeed);
             Assert.Equal("pdf", File.ReadAllText(RemoteFile("picked.pdf")));
+
+            // A remote file holds the folder's name: the folder is reported as not made until the
+            // task is deleted.
+            Directory.CreateDirectory(Storage + "/a.txt");
+            Ui(() => MainPage.UploadDir(Storage + "/a.txt"));
+            WaitFor(() => Tasks.Any(t => t.Name == "a.txt" && t.Error?.StartsWith("Failed to create dir") == true));
+            var task = Tasks.Single(t => t.Name == "a.txt");
+            Answer("Delete Task");
+            TapTask("a.txt");
+            WaitFor(() => task.TaskState == TaskState.Cancel);
         }
 
         [Fact]
