@@ -37,7 +37,7 @@ namespace FTPRush.Views
             await PopupNavigation.Instance.PopAsync(true);
             // The result is set after the popup has closed, so the caller resumes with the popup
             // already gone.
-            tcs.SetResult(null);
+            tcs.TrySetResult(null);
         }
 
         protected override void OnAppearing()
@@ -50,7 +50,7 @@ namespace FTPRush.Views
         public async void OnDoneClicked(object sender, EventArgs args)
         {
             await PopupNavigation.Instance.PopAsync(true);
-            tcs.SetResult(DirNameEntry.Text);
+            tcs.TrySetResult(DirNameEntry.Text);
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace FTPRush.Views
         protected override bool OnBackButtonPressed()
         {
             PopupNavigation.Instance.PopAsync(true);
-            tcs.SetResult(null);
+            tcs.TrySetResult(null);
             return true;
         }
 

@@ -30,7 +30,7 @@ namespace FTPRush.Views
         public async void OnCancelClicked(object sender, EventArgs args)
         {
             await PopupNavigation.Instance.PopAsync(true);
-            tcs.SetResult(null);
+            tcs.TrySetResult(null);
         }
 
         public async void OnDoneClicked(object sender, EventArgs args)
@@ -39,12 +39,12 @@ namespace FTPRush.Views
             if (m_oldname == NewNameEntry.Text)
             {
                 await PopupNavigation.Instance.PopAsync(true);
-                tcs.SetResult(null);
+                tcs.TrySetResult(null);
                 return;
             }
 
             await PopupNavigation.Instance.PopAsync(true);
-            tcs.SetResult(NewNameEntry.Text);
+            tcs.TrySetResult(NewNameEntry.Text);
         }
 
         protected override bool OnBackButtonPressed()
@@ -52,7 +52,7 @@ namespace FTPRush.Views
             // Not awaited, so the result is set before the popup finishes closing; returning true
             // stops the default back handling.
             PopupNavigation.Instance.PopAsync(true);
-            tcs.SetResult(null);
+            tcs.TrySetResult(null);
 
             return true;
         }

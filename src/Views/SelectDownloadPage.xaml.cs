@@ -45,12 +45,12 @@ namespace FTPRush.Views
 			if (id == "select")
 			{
 				await PopupNavigation.Instance.PopAsync (true);
-				tcs.SetResult (viewModel.CurrentDir);
+				tcs.TrySetResult (viewModel.CurrentDir);
 			}
 			if (id == "cancel")
 			{
 				await PopupNavigation.Instance.PopAsync (true);
-				tcs.SetResult (null);
+				tcs.TrySetResult (null);
 			}
 		}
 		protected override bool OnBackButtonPressed ()
@@ -58,7 +58,7 @@ namespace FTPRush.Views
 			// The popup is dismissed without awaiting so the back press can be reported as handled
 			// at once; the caller receives null as on cancel.
 			PopupNavigation.Instance.PopAsync (true);
-			tcs.SetResult (null);
+			tcs.TrySetResult (null);
 			return true;
 		}
 		void OnItemSelected (object sender, SelectedItemChangedEventArgs args)

@@ -56,20 +56,20 @@ namespace FTPRush.Views
 						}
 						
 					}
-					tcs.SetResult(result);
+					tcs.TrySetResult(result);
 					break;
 				case "cancel":
 					await PopupNavigation.Instance.PopAsync(animate: true);
 					// Null means cancelled, unlike an empty list when confirmed with nothing
 					// ticked.
-					tcs.SetResult(null);
+					tcs.TrySetResult(null);
 					break;
 			}
 		}
 		protected override bool OnBackButtonPressed()
 		{
 			PopupNavigation.Instance.PopAsync(animate: true);
-			tcs.SetResult(null);
+			tcs.TrySetResult(null);
 			// Returning true stops the default back handling; the popup is closed above instead.
 			return true;
 		}

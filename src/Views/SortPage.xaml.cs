@@ -68,7 +68,7 @@ namespace FTPRush.Views
             await PopupNavigation.Instance.PopAsync(true);
             // The popup is removed before the result is set, so the caller resumes after it is
             // gone.
-            tcs.SetResult(sortType);
+            tcs.TrySetResult(sortType);
         }
 
         public async void OnDoneClicked(object sender, EventArgs args)
@@ -100,7 +100,7 @@ namespace FTPRush.Views
                 sortType.sortBy = SortBy.ByType;
             }
             await PopupNavigation.Instance.PopAsync(true);
-            tcs.SetResult(sortType);
+            tcs.TrySetResult(sortType);
         }
 
         protected override bool OnBackButtonPressed()
@@ -108,7 +108,7 @@ namespace FTPRush.Views
             // Returning true suppresses the default back navigation; the popup closes here and the
             // caller gets the unchanged sortType.
             PopupNavigation.Instance.PopAsync(true);
-            tcs.SetResult(sortType);
+            tcs.TrySetResult(sortType);
             return true;
         }
     }
