@@ -38,9 +38,11 @@ namespace FTPRush
                 using (Stream stream = GetStream())
                 {
                     byte[] data = new byte[stream.Length];
-                    // A single Read is used and its count is not checked, and the length is cast
-                    // to int, so files over about 2 GB cannot be held.
-                    stream.Read(data, 0, (int)stream.Length);
+                    // Reads until the array is full or the stream ends. The length is cast to int,
+                    // so files over about 2 GB cannot be held.
+                    int read = 0, count;
+                    while (read < data.Length && (count = stream.Read(data, read, data.Length - read)) > 0)
+                        read += count;
                     return data;
                 }
             }

@@ -58,6 +58,8 @@ namespace FTPRush.Views
             image.Scale = currentScale;
             xOffset = 0;
             yOffset = 0;
+            x = 0;
+            y = 0;
         }
 
         void OnPinchUpdated(object sender, PinchGestureUpdatedEventArgs e)
@@ -109,9 +111,10 @@ namespace FTPRush.Views
 
             if (e.Status == GestureStatus.Completed)
             {
-                // Store the translation delta's of the wrapped user interface element.
-                xOffset = Content.TranslationX;
-                yOffset = Content.TranslationY;
+                // Store the translation delta's of the wrapped user interface element; the next pan
+                // starts from it too.
+                xOffset = x = image.TranslationX;
+                yOffset = y = image.TranslationY;
             }
         }
 
@@ -123,9 +126,10 @@ namespace FTPRush.Views
 
                     if (image.Scale > 1)
                     {
-                        // Store the translation applied during the pan
-                        x = image.TranslationX;
-                        y = image.TranslationY;
+                        // Store the translation applied during the pan; the next pinch starts from
+                        // it too.
+                        xOffset = x = image.TranslationX;
+                        yOffset = y = image.TranslationY;
                     }
                     else
                     {
