@@ -2000,20 +2000,7 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
         {
             Uri uri = new Uri(transferItem.Host + "/mkdir.html?dir=" + Uri.EscapeDataString(transferItem.RemoteName));
 
-            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(uri);
-            request.CookieContainer = new CookieContainer();
-            request.CookieContainer.Add(uri, transferItem.Cookies);
-
-            TaskFactory taskFactory = new TaskFactory();
-            var task = taskFactory.FromAsync<WebResponse>(request.BeginGetResponse, request.EndGetResponse, request);
-            ThreadPool.RegisterWaitForSingleObject(((IAsyncResult)task).AsyncWaitHandle, TimeoutCallback, request, 5000, true);
-
-            var response = (HttpWebResponse)(await task);
-
-            var stream = response.GetResponseStream();
-            StreamReader reader = new StreamReader(stream);
-            string content = await reader.ReadToEndAsync();
-            response.Close();
+            string content = await GetWebResponseText(uri, transferItem.Cookies);
 
             // An existing folder counts as success, so uploading over a tree that is already there
             // carries on.
