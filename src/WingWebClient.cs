@@ -40,17 +40,17 @@ namespace FTPRush
 
         public async Task<bool> UrlIsExist(string url)
         {
-            Uri url2 = null;
+            Uri uri = null;
             try
             {
-				url2 = new Uri(url);
+				uri = new Uri(url);
             }
             catch
             {
                 return false;
             }
             bool isExist = false;
-			HttpWebRequest webRequest = WebRequest.Create(url2) as HttpWebRequest;
+			HttpWebRequest webRequest = WebRequest.Create(uri) as HttpWebRequest;
 			webRequest.Method = "HEAD";
 			try
 			{
@@ -746,12 +746,12 @@ namespace FTPRush
 				expiretime = "";
 			}
 
-			string downloadlimittime = Uri.EscapeDataString(webstatus.Limit);
+			string downloadlimit = Uri.EscapeDataString(webstatus.Limit);
 			string downloadpass = Uri.EscapeDataString(webstatus.Pass);
 			string url;
 			if (webstatus.Enable)
 			{
-				url = Host + "/weblink_update.html?&filename=" + Uri.EscapeDataString(filename) + "&expiretime=" + expiretime + "&downloadlimit=" + downloadlimittime + "&downloadpass=" + downloadpass;
+				url = Host + "/weblink_update.html?&filename=" + Uri.EscapeDataString(filename) + "&expiretime=" + expiretime + "&downloadlimit=" + downloadlimit + "&downloadpass=" + downloadpass;
 			}
 			else
 			{
@@ -1098,9 +1098,9 @@ namespace FTPRush
 				try
 				{
 					XDocument doc = XDocument.Parse(buf);
-					XElement xElement2 = doc.Element(XName.Get("alldata"));
-					XElement xElement3 = xElement2.Element(XName.Get("dirdata"));
-					list = xElement3.Elements(XName.Get("rowdata")).Select((XElement element) =>
+					XElement alldata = doc.Element(XName.Get("alldata"));
+					XElement dirdata = alldata.Element(XName.Get("dirdata"));
+					list = dirdata.Elements(XName.Get("rowdata")).Select((XElement element) =>
 					{
 						WingFileInfo info = new WingFileInfo()
 						{

@@ -126,7 +126,7 @@ namespace FTPRush.Views
         /// DownloadFile items join the transfer list, while Load items show a loading popup and
         /// then share the file.
         /// </summary>
-        public async Task<TaskState> DownloadFile(string strRemote, string strLocalFolder, TaskType itype)
+        public async Task<TaskState> DownloadFile(string strRemote, string strLocalFolder, TaskType taskType)
         {            
             try
             {
@@ -141,7 +141,7 @@ namespace FTPRush.Views
                     TaskRemoteName = viewModel.Client.CurrentDir + strRemote,
                     LocalName = strLocalFolder + strRemote,
                     TaskLocalName = strLocalFolder + strRemote,
-                    TaskType = itype
+                    TaskType = taskType
                 };
                 // The local name is the folder plus a name taken from the server, so a name like
                 // "../x" could land outside the chosen folder. The full path is checked before

@@ -9,13 +9,13 @@ namespace FTPRush.Views
     {
         public RootPage()
         {
-            var remoteFilePage = new TitleViewNavigationPage(new ServersPage())
+            var serversPage = new TitleViewNavigationPage(new ServersPage())
             {
                 Icon = "server.png",
                 Title = "Servers"
             };
 
-            var remoteFilePage2 = new TitleViewNavigationPage(new MainPage())
+            var remoteFilePage = new TitleViewNavigationPage(new MainPage())
             {
                 Icon = "file.png",
                 Title = "Remote"
@@ -40,10 +40,10 @@ namespace FTPRush.Views
             };
 
             // Add the child pages
-            Children.Add(remoteFilePage);
+            Children.Add(serversPage);
             // Children order defines the tab indexes used by GetPage and NavigateAsync: 0 servers,
             // 1 remote, 2 local, 3 transfers, 4 settings.
-            Children.Add(remoteFilePage2);
+            Children.Add(remoteFilePage);
             Children.Add(localFilePage);
             Children.Add(transferPage);
             Children.Add(settingPage);
