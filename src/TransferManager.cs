@@ -169,7 +169,7 @@ class TransferManager
             var task = taskFactory.FromAsync<WebResponse>(request.BeginGetResponse, request.EndGetResponse, request);
 
             // Same abort-on-timeout as above, but with a 30 s limit.
-            ThreadPool.RegisterWaitForSingleObject(((IAsyncResult)task).AsyncWaitHandle, TimeoutCallback, request, 30000, true);
+            ThreadPool.RegisterWaitForSingleObject(((IAsyncResult)task).AsyncWaitHandle, TimeoutCallback, request, io_timeout, true);
 
             return (HttpWebResponse)(await task);
             
@@ -297,7 +297,7 @@ class TransferManager
 
         catch (Exception ex)
         {
-            transferItem.Log(ex.Message.ToString());
+            transferItem.Log(ex.Message);
             return null;
         }
 
@@ -331,7 +331,7 @@ class TransferManager
 
         catch (Exception ex)
         {
-            transferItem.Log(ex.Message.ToString());
+            transferItem.Log(ex.Message);
             return null;
         }
 
@@ -381,7 +381,7 @@ class TransferManager
         }
         catch (Exception e)
         {
-            transferItem.Log(e.Message.ToString());
+            transferItem.Log(e.Message);
             return null;
         }
 
@@ -414,7 +414,7 @@ class TransferManager
         }
         catch (Exception e)
         {
-            transferItem.Log(e.Message.ToString());
+            transferItem.Log(e.Message);
         }
 
         return TaskState.TryAgain;
@@ -508,7 +508,7 @@ class TransferManager
         catch (Exception e)
         {
             GC.Collect();
-            transferItem.Log(e.Message.ToString());
+            transferItem.Log(e.Message);
 
             // Checked after a failure so that a transfer broken off by cancellation reports Cancel
             // instead of being retried.
@@ -603,11 +603,11 @@ class TransferManager
             {
                 // Waits up to 30 s for the server's reply. A timeout or error is only logged, and
                 // the result still depends on the byte count.
-                CancellationTokenSource ts = new CancellationTokenSource(30000);
+                CancellationTokenSource ts = new CancellationTokenSource(io_timeout);
                 await transferItem.FtpClient.GetReplyAsync(ts.Token);
             }
             catch (Exception e) {
-                transferItem.Log(e.Message.ToString());
+                transferItem.Log(e.Message);
             }
 
             if (transferItem.Transfered == transferItem.Size)
@@ -620,7 +620,7 @@ class TransferManager
         catch (Exception e)
         {
             GC.Collect();
-            transferItem.Log(e.Message.ToString());
+            transferItem.Log(e.Message);
 
             if (CheckCancel(transferItem))
             {
@@ -758,7 +758,7 @@ class TransferManager
         catch (Exception e)
         {
             GC.Collect();
-            transferItem.Log(e.Message.ToString());
+            transferItem.Log(e.Message);
 
             if (CheckCancel(transferItem))
             {
@@ -812,7 +812,7 @@ class TransferManager
         }
         catch (Exception e)
         {
-            transferItem.Log(e.Message.ToString());
+            transferItem.Log(e.Message);
         }
 
         return TaskState.TryAgain;
@@ -1158,7 +1158,7 @@ class TransferManager
         }
         catch (Exception e)
         {
-            transferItem.Log(e.Message.ToString());
+            transferItem.Log(e.Message);
         }
 
         return TaskState.TryAgain;
@@ -1272,7 +1272,7 @@ class TransferManager
 
         {
             GC.Collect();
-            transferItem.Log(e.Message.ToString());
+            transferItem.Log(e.Message);
 
             if (CheckCancel(transferItem))
             {
@@ -1331,7 +1331,7 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
                 // Appends to the remote file after moving the local stream to the same offset, so
                 // both sides line up.
                 stream = await transferItem.FtpClient.OpenAppendAsync(transferItem.RemoteName);
-                transferItem.FileStream.Seek(nLength, 0);
+                transferItem.FileStream.Seek(nLength, SeekOrigin.Begin);
 
                 transferItem.Transfered = nLength;
 
@@ -1384,11 +1384,11 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
             //Avoid pending
             try
             {
-                CancellationTokenSource ts = new CancellationTokenSource(30000);
+                CancellationTokenSource ts = new CancellationTokenSource(io_timeout);
                 await transferItem.FtpClient.GetReplyAsync(ts.Token);
             }
             catch (Exception e) {
-                transferItem.Log(e.Message.ToString());
+                transferItem.Log(e.Message);
             }
 
             if (transferItem.Transfered == transferItem.Size)
@@ -1406,7 +1406,7 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
         {
 
             GC.Collect();
-            transferItem.Log(e.Message.ToString());
+            transferItem.Log(e.Message);
 
             if (CheckCancel(transferItem))
             {
@@ -1532,7 +1532,7 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
                     // starts.
                     request.ContentLength = files_length - nLength;
 
-                    transferItem.FileStream.Seek(nLength, 0);
+                    transferItem.FileStream.Seek(nLength, SeekOrigin.Begin);
 
                     transferItem.Transfered = nLength;
 
@@ -1617,7 +1617,7 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
 
             {
                 GC.Collect();
-                transferItem.Log(e.Message.ToString());
+                transferItem.Log(e.Message);
 
                 if (CheckCancel(transferItem))
                 {
@@ -1677,7 +1677,7 @@ public async Task<TaskState> UploadFTPFile(TransferItem transferItem)
         }
         catch (Exception e)
         {
-            transferItem.Log(e.Message.ToString());
+            transferItem.Log(e.Message);
         }
 
         return TaskState.TryAgain;

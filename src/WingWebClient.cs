@@ -184,8 +184,7 @@ namespace FTPRush
 		{
 			var cts = new CancellationTokenSource(SettingViewModel.Instance().TimeOut * 1000);
 			await FTPCon.ConnectAsync(cts.Token);
-			string currentDir = await FTPCon.GetWorkingDirectoryAsync();
-			CurrentDir = currentDir;
+			CurrentDir = await FTPCon.GetWorkingDirectoryAsync();
 			if (CurrentDir != "/")
 			{
 				CurrentDir += "/";
@@ -222,7 +221,7 @@ namespace FTPRush
         }
         private async void KeepLive()
         {
-            string keeplive = await GetWebResponseText(Host + "/keeplive.html");
+            await GetWebResponseText(Host + "/keeplive.html");
         }
 
         public string GetUID()
@@ -247,8 +246,7 @@ namespace FTPRush
                 url = Host + "/thumbimg/" + info.MD5 + ".jpg";
             }else
             {
-                string turl = await GetThumbUrl(info.Name);
-                url = turl;
+                url = await GetThumbUrl(info.Name);
             }
 
             if (url == string.Empty)
@@ -260,7 +258,7 @@ namespace FTPRush
 
             Device.BeginInvokeOnMainThread(() =>
             {
-                info.Image = (ImageSource)url;
+                info.Image = url;
             });
         }
 
@@ -814,7 +812,7 @@ namespace FTPRush
 				{
 					try
 					{
-						DateTime expiretime = epoch.AddSeconds((double)long.Parse(datas[2]));
+						DateTime expiretime = epoch.AddSeconds(long.Parse(datas[2]));
 						status.DateTime = expiretime;
 						status.EnableExpire = true;
 					}
@@ -1028,7 +1026,7 @@ namespace FTPRush
 					{
 						info.Description = DoubleExtensions.FormatBytes(info.Size) + "  " + info.Date;
 					}
-					info.Image = (ImageSource)WingHelper.GetImage(info);
+					info.Image = WingHelper.GetImage(info);
 					list.Add(info);
 				}
 			}
@@ -1061,7 +1059,7 @@ namespace FTPRush
 					{
 						Name = item.Name,
 						Date = item.Modified.ToLongDateString(),
-						Dir = item.Type == FtpFileSystemObjectType.Directory ? true : false,
+						Dir = item.Type == FtpFileSystemObjectType.Directory,
 						Size = item.Size,
 					};
 					if (info.Dir)
@@ -1071,7 +1069,7 @@ namespace FTPRush
 					{
 						info.Description = DoubleExtensions.FormatBytes(info.Size) + "  " + info.Date;
 					}
-					info.Image = (ImageSource)WingHelper.GetImage(info);
+					info.Image = WingHelper.GetImage(info);
 					list.Add(info);
 				}
 				return list;
@@ -1100,14 +1098,14 @@ namespace FTPRush
 					XDocument doc = XDocument.Parse(buf);
 					XElement alldata = doc.Element(XName.Get("alldata"));
 					XElement dirdata = alldata.Element(XName.Get("dirdata"));
-					list = dirdata.Elements(XName.Get("rowdata")).Select((XElement element) =>
+					list = dirdata.Elements(XName.Get("rowdata")).Select(element =>
 					{
 						WingFileInfo info = new WingFileInfo()
 						{
-							Name = System.Uri.UnescapeDataString(element.Element(XName.Get("name")).Value),
+							Name = Uri.UnescapeDataString(element.Element(XName.Get("name")).Value),
 							Date = element.Element(XName.Get("date")).Value,
 							MD5 = element.Element(XName.Get("md5")).Value,
-							Dir = element.Element(XName.Get("dir")).Value == "1" ? true : false,
+							Dir = element.Element(XName.Get("dir")).Value == "1",
 							Size = long.Parse(element.Element(XName.Get("size")).Value),
 						};
 						if (info.Dir)
@@ -1117,7 +1115,7 @@ namespace FTPRush
 						{
 							info.Description = DoubleExtensions.FormatBytes(info.Size) + "  " + info.Date;
 						}
-						info.Image = (ImageSource)WingHelper.GetImage(info);
+						info.Image = WingHelper.GetImage(info);
 						if (info.MD5 != "1")
 						{
 							GetThumbImage(info);

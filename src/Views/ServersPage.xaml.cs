@@ -60,7 +60,7 @@ namespace FTPRush.Views
 				ImageButton button = (ImageButton)sender;
 				// Climbs from the button to the row's layout, whose binding context is the tapped
 				// ServerItem; changing the cell template's nesting breaks this cast.
-				var serverItem = ((ServerItem)(((Layout)button.Parent).Parent).BindingContext);
+				var serverItem = (ServerItem)button.Parent.Parent.BindingContext;
 
 				await App.SetActivePage(MenuType.Main);
 				await ((MainPage)App.GetPage(MenuType.Main)).Login(serverItem);
